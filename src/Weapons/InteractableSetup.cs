@@ -284,6 +284,27 @@ namespace Weapons
             finally { w.NativeData = null; w.Registered = false; }
         }
 
+        /// <summary>
+        /// Registers the component with its children and keeps NativeData on its data; true only
+        /// when the manager then lists that data. No manager, no InteractableObject or any
+        /// exception gives false, so the caller may try again later.
+        /// </summary>
+        public static bool EnsureRegistered(WeaponInstance w)
+        {
+            try
+            {
+                if (!MonoSingleton<InteractableObjectManager>.HasInstance()) return false;
+                InteractableObjectManager mgr = MonoSingleton<InteractableObjectManager>.Instance;
+                InteractableObject io = w.Interactable as InteractableObject;
+                if (io == null) return false;
+                w.NativeData = io.interactableObjectData ?? w.NativeData;
+                if (w.NativeData == null) return false;
+                if (!mgr.AllInteractableObjects.Contains(w.NativeData)) mgr.RegisterInteractableObjectAndChildren(io);
+                return mgr.AllInteractableObjects.Contains(w.NativeData);
+            }
+            catch { return false; }
+        }
+
         /// Configure the native grab identity, but do not register it yet.
         public static Result Setup(GameObject go, Bounds boxBounds)
         {

@@ -459,7 +459,7 @@ namespace Weapons
         /// First non-null of the three pipeline settings; a null result means the built-in pipeline
         /// is in use.
         /// </summary>
-        static RenderPipelineAsset CurrentPipeline =>
+        internal static RenderPipelineAsset CurrentPipeline =>
             GraphicsSettings.currentRenderPipeline ?? QualitySettings.renderPipeline ?? GraphicsSettings.renderPipelineAsset;
 
         static bool CompatibleMaterial(Material material)

@@ -7,6 +7,7 @@
  * the Grabbed, GrabbedLeft, GrabbedRight, Holder and joint fields, so they are only as fresh as
  * the last pass.
  */
+using System;
 using UnityEngine;
 using Actor = Il2CppFemur.Actor;
 using Il2CppType  = Il2CppInterop.Runtime.Il2CppType;

@@ -9,6 +9,9 @@ using MelonLoader.Utils;
 using UnityEngine;
 using Il2CppFemur;
 
+[assembly: MelonInfo(typeof(Weapons.WeaponsMod), "Weapons", "1.0.0", "Pelvatra")]
+[assembly: MelonGame]
+
 namespace Weapons
 {
     public partial class WeaponsMod : MelonMod
@@ -18,7 +21,7 @@ namespace Weapons
         private const float AkFireInterval = 0.10f, AkReload = 2.2f, AkSpread = 0.02f, AkRange = 60f,
             ShotgunFireInterval = 0.8f, ShotgunReload = 2.6f, ShotgunSpread = 0.09f, ShotgunRange = 25f,
             RpgReloadDuration = 1.85f, RpgRocketSpeed = 34f, GrenadeMaxThrowRange = 26f,
-            ThrowWindupSec = 0.22f, ThrowSwingSec = 0.16f, MinHitDistance = 0.01f, DefaultBulletForce = 0.1f;
+            ThrowWindupSec = 0.22f, ThrowSwingSec = 0.16f, MinHitDistance = 0.01f, DefaultBulletForce = 0.1f, GripSlideSpeed = 1.2f;
 
         private MelonPreferences_Category _cat;
         private MelonPreferences_Entry<string> _prefPlayerName;
@@ -853,6 +856,17 @@ namespace Weapons
                     return WeaponFactory.ShotgunMainGrip;
                 default: return WeaponFactory.BombGrip;
             }
+        }
+
+        private static void SlideJointToGrip(WeaponInstance w, ConfigurableJoint joint, ref IntPtr prevJointPtr, ref Vector3 curAnchor, Vector3 targetGripLocal, Rigidbody handRb)
+        {
+            if (joint == null) return;
+            if (joint.Pointer != prevJointPtr) { prevJointPtr = joint.Pointer; curAnchor = joint.connectedAnchor; joint.autoConfigureConnectedAnchor = false; }
+            if (curAnchor == targetGripLocal) return;
+
+            curAnchor = Vector3.MoveTowards(curAnchor, targetGripLocal, GripSlideSpeed * Time.fixedDeltaTime);
+            joint.connectedAnchor = curAnchor;
+            if (handRb != null) handRb.WakeUp();
         }
 
         private static void AlignRbRotation(Rigidbody rb, Quaternion targetRot, float gain, float maxAngVel)
