@@ -217,7 +217,7 @@ namespace Example
             foreach (var w in Weapons)
             {
                 if (!w.IsAlive) continue;
-                lines.Add("weapon type=" + w.Type + " pos=" + w.Go.transform.position + " ammo=" + w.Ammo + "/" + w.ReserveAmmo
+                lines.Add("weapon type=" + w.Type + " pos=" + w.Go.transform.position + " vel=" + w.Rb.velocity + " ammo=" + w.Ammo + "/" + w.ReserveAmmo
                     + " held=" + w.Grabbed + " hands=" + (w.GrabbedLeft ? "L" : "") + (w.GrabbedRight ? "R" : "") + " holder=" + (w.HolderActor != null ? w.HolderActor.name : "-")
                     + " registered=" + w.Registered + " armed=" + w.Armed + " throwing=" + w.Throwing + " reloading=" + (w.Reloading || w.ReloadAnimating)
                     + " leftAnchor=" + (w.LeftJoint != null ? w.LeftJoint.connectedAnchor.ToString() : "-")
