@@ -29,7 +29,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         protected Il2CppObjectBase Self { get { lock (Objects) return Objects.TryGetValue(Pointer, out var o) ? o : this; } }
 
         public T TryCast<T>() where T : Il2CppObjectBase => Self as T;
-        public T Cast<T>() where T : Il2CppObjectBase => (T)Self;
     }
 }
 

@@ -100,14 +100,12 @@ namespace MelonLoader
                 try { value = TomletMain.To<T>(raw); }
                 catch (Exception e) { MelonLogger.Warning("Preference " + Identifier + "." + identifier + " keeps its default: " + e.Message); }
             }
-            return new MelonPreferences_Entry<T> { Identifier = identifier, DefaultValue = defaultValue, Value = value };
+            return new MelonPreferences_Entry<T> { Value = value };
         }
     }
 
     public sealed class MelonPreferences_Entry<T>
     {
-        public string Identifier { get; internal set; }
-        public T DefaultValue { get; internal set; }
         public T Value { get; set; }
     }
 }

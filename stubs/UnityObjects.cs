@@ -204,8 +204,6 @@ namespace UnityEngine
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
 
         public Vector3 position
         {
@@ -220,7 +218,6 @@ namespace UnityEngine
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 

@@ -127,7 +127,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
-        public Color32 GetPixel32(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -166,11 +165,9 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => _props.ContainsKey(name);
         public void SetFloat(string name, float value) => _props[name] = value;
-        public float GetFloat(string name) => _props.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetColor(string name, Color value) => _props[name] = value;
         public Color GetColor(string name) => _props.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
         public void SetTexture(string name, Texture value) => _props[name] = value;
-        public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetTextureScale(string name, Vector2 value) => _props[name + "_ST.scale"] = value;
         public void SetTextureOffset(string name, Vector2 value) => _props[name + "_ST.offset"] = value;
         public void DisableKeyword(string keyword) => _disabledKeywords.Add(keyword);
@@ -256,7 +253,6 @@ namespace UnityEngine
 
         public int positionCount { get => _positions.Length; set => Array.Resize(ref _positions, value); }
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     public static class QualitySettings

@@ -83,14 +83,15 @@ namespace Tests
         {
             Start();
             var behind = Host.AddActor("Behind", new Vector3(0f, 0f, -3f));
-            var far = Host.AddActor("Far", new Vector3(0.5f, 0f, 14f));
+            var far = Host.AddActor("Far", new Vector3(0.5f, 0f, 10f));
             var near = Host.AddActor("Near", new Vector3(-1f, 0f, 5f));
             var wall = new GameObject("Wall").AddComponent<BoxCollider>();
             wall.transform.position = new Vector3(-1f, 1.2f, 3f);
             wall.size = new Vector3(1.5f, 2.5f, 0.2f);
             SpawnHeld("U");
-            Host.Press("E");
-            Host.Frame();
+            Host.Hold("E");
+            Host.Wait(0.4f);
+            Host.Release("E");
             Assert.Equal(Actor.ActorState.KNOCKOUT, far.actorState);
             Assert.Equal(Actor.ActorState.NORMAL, near.actorState);
             Assert.Equal(Actor.ActorState.NORMAL, behind.actorState);
