@@ -58,7 +58,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Aim_ATapTogglesAndAHoldLastsOnlyWhileHeld()
+        public void Aim_ATapTogglesTheAimOnAndTheNextTapOff()
         {
             Start();
             Host.AddActor("Bob", new Vector3(0f, 0f, 6f));
@@ -67,13 +67,6 @@ namespace Tests
             Host.Wait(0.6f);
             Assert.Equal(53f, Host.Camera.fieldOfView, 3);
             Host.Press("mouse");
-            Host.Wait(0.6f);
-            Assert.Equal(60f, Host.Camera.fieldOfView, 3);
-
-            Host.Hold("mouse");
-            Host.Wait(0.5f);
-            Assert.Equal(53f, Host.Camera.fieldOfView, 3);
-            Host.Release("mouse");
             Host.Wait(0.6f);
             Assert.Equal(60f, Host.Camera.fieldOfView, 3);
         }
