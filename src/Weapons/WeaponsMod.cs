@@ -860,7 +860,6 @@ namespace Weapons
 
         private static void SlideJointToGrip(WeaponInstance w, ConfigurableJoint joint, ref IntPtr prevJointPtr, ref Vector3 curAnchor, Vector3 targetGripLocal, Rigidbody handRb)
         {
-            if (joint == null) return;
             if (joint.Pointer != prevJointPtr) { prevJointPtr = joint.Pointer; curAnchor = joint.connectedAnchor; joint.autoConfigureConnectedAnchor = false; }
             if (curAnchor == targetGripLocal) return;
 
