@@ -34,6 +34,7 @@ namespace Example
         private readonly Keyboard _keyboard = new Keyboard();
         private readonly Mouse _mouse = new Mouse();
         private readonly List<ButtonControl> _pressedOnce = new List<ButtonControl>();
+        private readonly Dictionary<string, ButtonControl> _buttons;
         private float _fixedAccumulator;
 
         public WeaponsMod Mod { get; }
@@ -46,6 +47,11 @@ namespace Example
             _previous?.HarmonyInstance.UnpatchAll(_previous.HarmonyInstance.Id);
             Keyboard.current = _keyboard;
             Mouse.current = _mouse;
+            _buttons = new Dictionary<string, ButtonControl>(StringComparer.OrdinalIgnoreCase)
+            {
+                ["U"] = _keyboard.uKey, ["H"] = _keyboard.hKey, ["L"] = _keyboard.lKey, ["."] = _keyboard.periodKey,
+                ["E"] = _keyboard.eKey, ["R"] = _keyboard.rKey, ["F8"] = _keyboard.f8Key, ["mouse"] = _mouse.middleButton
+            };
             BuildScene();
 
             var info = Assembly.Load("Weapons").GetCustomAttribute<MelonInfoAttribute>();
@@ -149,7 +155,7 @@ namespace Example
             Mod.OnGUI();
             foreach (var b in _pressedOnce) b.Release();
             _pressedOnce.Clear();
-            foreach (var b in Buttons.Values) b.EndFrame();
+            foreach (var b in _buttons.Values) b.EndFrame();
             Object.DestroyDue();
         }
 
@@ -158,15 +164,9 @@ namespace Example
             for (int i = Mathf.RoundToInt(seconds / FrameTime); i > 0; i--) Frame();
         }
 
-        private Dictionary<string, ButtonControl> Buttons => new Dictionary<string, ButtonControl>(StringComparer.OrdinalIgnoreCase)
-        {
-            ["U"] = _keyboard.uKey, ["H"] = _keyboard.hKey, ["L"] = _keyboard.lKey, ["."] = _keyboard.periodKey,
-            ["E"] = _keyboard.eKey, ["R"] = _keyboard.rKey, ["F8"] = _keyboard.f8Key, ["mouse"] = _mouse.middleButton
-        };
-
-        public void Press(string key) { var b = Buttons[key]; b.Press(); _pressedOnce.Add(b); }
-        public void Hold(string key) => Buttons[key].Press();
-        public void Release(string key) => Buttons[key].Release();
+        public void Press(string key) { var b = _buttons[key]; b.Press(); _pressedOnce.Add(b); }
+        public void Hold(string key) => _buttons[key].Press();
+        public void Release(string key) => _buttons[key].Release();
 
         // The hand takes what the game's grab check gives it: the nearest listed interactable in reach.
         public void Grab(string hand, bool grab)

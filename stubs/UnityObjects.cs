@@ -67,14 +67,14 @@ namespace UnityEngine
             _destroyed = true; Live.Remove(this);
         }
 
-        // Scene objects count only while their GameObject is active; assets always.
-        internal virtual bool IsFindable => true;
+        // Only scene objects are found, and only while their GameObject is active.
+        internal virtual bool IsFindable => false;
 
         private static List<Object> Matching(Type type, bool findable)
             => Live.FindAll(o => type.IsInstanceOfType(o) && (!findable || o.IsFindable) && !o._destroyed);
 
         public static Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type type)
-            => new Il2CppReferenceArray<Object>(Matching(type.ManagedType, true).FindAll(o => o is GameObject || o is Component).ToArray());
+            => new Il2CppReferenceArray<Object>(Matching(type.ManagedType, true).ToArray());
         public static Object FindObjectOfType(Il2CppSystem.Type type)
         {
             var all = FindObjectsOfType(type);

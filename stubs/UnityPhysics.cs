@@ -206,11 +206,12 @@ namespace UnityEngine
 
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
         {
-            var key = a.Pointer.ToInt64() < b.Pointer.ToInt64() ? (a.Pointer, b.Pointer) : (b.Pointer, a.Pointer);
-            if (ignore) Ignored.Add(key); else Ignored.Remove(key);
+            if (ignore) Ignored.Add(Pair(a, b)); else Ignored.Remove(Pair(a, b));
         }
 
-        public static bool GetIgnoreCollision(Collider a, Collider b)
-            => Ignored.Contains(a.Pointer.ToInt64() < b.Pointer.ToInt64() ? (a.Pointer, b.Pointer) : (b.Pointer, a.Pointer));
+        public static bool GetIgnoreCollision(Collider a, Collider b) => Ignored.Contains(Pair(a, b));
+
+        private static (IntPtr, IntPtr) Pair(Collider a, Collider b)
+            => a.Pointer.ToInt64() < b.Pointer.ToInt64() ? (a.Pointer, b.Pointer) : (b.Pointer, a.Pointer);
     }
 }
