@@ -115,6 +115,7 @@ namespace Tests
             Assert.NotEqual(Vector3.zero, bh.RightHand.PartRigidbody.velocity);
             Assert.True(Physics.GetIgnoreCollision(w.Col, bh.Chest.PartCollider));
             Assert.False(Physics.GetIgnoreCollision(w.Col, bh.RightHand.PartCollider));
+            var grabbedAt = w.GrabAnimStart;
 
             // A grabbing hand with nothing in reach reaches for the gun's fore grip.
             Host.Player.controlHandeler.leftGrab = true;
@@ -126,6 +127,7 @@ namespace Tests
             Assert.NotEqual(WeaponFactory.AkForeGrip, bh.leftGrabJoint.connectedAnchor);
             Host.Wait(0.8f);
             Assert.Equal(WeaponFactory.AkForeGrip, bh.leftGrabJoint.connectedAnchor);
+            Assert.Equal(grabbedAt, w.GrabAnimStart);
             Assert.Equal(WeaponFactory.AkMainGrip, bh.rightGrabJoint.connectedAnchor);
         }
 
@@ -270,6 +272,8 @@ namespace Tests
             Assert.Contains("Double grenade throw!", Log.ToString());
             Assert.True(first.Throwing && second.Throwing && first.IsDoubleThrow && second.IsDoubleThrow);
             Assert.NotEqual(first.DoubleThrowSlot, second.DoubleThrowSlot);
+            Host.Wait(0.2f);
+            Assert.True(Physics.GetIgnoreCollision(first.Col, second.Col));
         }
 
         [Fact]

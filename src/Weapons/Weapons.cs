@@ -64,8 +64,9 @@ namespace Weapons
         public IntPtr  PrevRightJointPtr;
         public Vector3 LeftCurAnchor;
         public Vector3 RightCurAnchor;
-        // Time the weapon was first seen grabbed.
+        // Time the weapon was first seen grabbed, and whether the previous pass found it grabbed.
         public float   GrabAnimStart;
+        public bool    WasGrabbed;
         // Reload animation state.
         public bool    ReloadAnimating;
         public bool    ReloadUseLeft;
@@ -159,8 +160,8 @@ namespace Weapons
             foreach (var w in weapons)
             {
                 // Clearing first means a weapon released since the last pass reads as not grabbed
-                // unless one of the passes below finds it again.
-                w.Holder = null; w.HolderActor = null; w.Grabbed = false;
+                // unless one of the passes below finds it again; WasGrabbed keeps the last pass's answer.
+                w.WasGrabbed = w.Grabbed; w.Holder = null; w.HolderActor = null; w.Grabbed = false;
                 w.GrabbedLeft = false; w.GrabbedRight = false;
                 w.LeftJoint = null; w.RightJoint = null;
             }
@@ -182,7 +183,7 @@ namespace Weapons
                         // the Holder is the non-weapon side.
                         if (cb == w.Rb)
                         {
-                            bool wasGrabbed = w.Grabbed;
+                            bool wasGrabbed = w.Grabbed || w.WasGrabbed;
                             w.Holder      = joint!.transform;
                             w.HolderActor = WeaponsMod.FindActor(joint.transform);
                             w.Grabbed     = true;
@@ -193,7 +194,7 @@ namespace Weapons
                         }
                         else if (joint!.gameObject == w.Go)
                         {
-                            bool wasGrabbed = w.Grabbed;
+                            bool wasGrabbed = w.Grabbed || w.WasGrabbed;
                             w.Holder      = cb.transform;
                             w.HolderActor = WeaponsMod.FindActor(cb.transform);
                             w.Grabbed     = true;
@@ -225,7 +226,7 @@ namespace Weapons
                             if ((bh.leftGrabJoint  != null && bh.leftGrabJoint.connectedBody  == w.Rb) ||
                                 (bh.leftGrabRigidbody == w.Rb))
                             {
-                                bool wasGrabbed    = w.Grabbed;
+                                bool wasGrabbed    = w.Grabbed || w.WasGrabbed;
                                 // The ??= keeps a Holder already found by the scene-joint pass; if
                                 // LeftHand is null, the actor's own transform is used.
                                 w.Holder ??= bh.LeftHand?.PartTransform ?? actor.transform;
@@ -244,7 +245,7 @@ namespace Weapons
                             if ((bh.rightGrabJoint != null && bh.rightGrabJoint.connectedBody == w.Rb) ||
                                 (bh.rightGrabRigidbody == w.Rb))
                             {
-                                bool wasGrabbed    = w.Grabbed;
+                                bool wasGrabbed    = w.Grabbed || w.WasGrabbed;
                                 w.Holder ??= bh.RightHand?.PartTransform ?? actor.transform;
                                 w.HolderActor      = actor;
                                 w.Grabbed          = true;

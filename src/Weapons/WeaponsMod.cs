@@ -389,6 +389,7 @@ namespace Weapons
                 UpdateRpgReloadVisual(w, actor, now);
                 return;
             }
+            FinishReload(w, RpgMag, RpgRes);
 
             // Handle the delayed reload after firing
             if (w.PendingRpgReloadAt > 0 && now >= w.PendingRpgReloadAt)
@@ -1118,6 +1119,7 @@ namespace Weapons
                 if (hit || now - p.BornAt >= 3.5f)
                 {
                     ExplodeAt(hit ? finalHit : nextPos, _prefRpgRadius.Value, _prefRpgForce.Value, null, isRpg: true);
+                    foreach (var c in p.Go.transform.GetComponentsInChildren(Il2CppType.Of<MeshRenderer>())) if (c.name == "Weapons_RocketFlame") UnityEngine.Object.Destroy(c.TryCast<MeshRenderer>().sharedMaterial);
                     UnityEngine.Object.Destroy(p.Go); _rockets.RemoveAt(i);
                     continue;
                 }
@@ -1419,7 +1421,7 @@ namespace Weapons
 
         private void BeginBombThrow(WeaponInstance w, Actor throwActor, float now, float releaseAt, float fuse, bool useLeft, bool useRight, bool isDouble, int slot, WeaponInstance partner)
         {
-            w.Throwing = true; w.ThrowStart = now; w.ThrowReleaseAt = releaseAt; w.ThrowLockUntil = releaseAt + 0.25f; 
+            w.Throwing = true; w.ThrowStart = now; w.ThrowReleaseAt = releaseAt; w.ThrowLockUntil = releaseAt + 0.25f; w.IgnoreThrowerUntil = releaseAt + 0.45f;
             w.ThrowActor = w.LastThrowActor = throwActor; w.ThrowUseLeft = useLeft; w.ThrowUseRight = useRight;
             w.IsDoubleThrow = isDouble; w.DoubleThrowSlot = slot; w.IgnoredPartnerWeapon = partner;
             w.ThrowHasTarget = _selectedTarget != null; w.ThrowTargetPoint = _selectedAimPoint;
@@ -2053,7 +2055,7 @@ namespace Weapons
             {
                 var f = _fx[i]; if (f.Go == null) { _fx.RemoveAt(i); continue; }
                 float t = (now - f.Start) / Mathf.Max(MinHitDistance, f.Duration);
-                if (t >= 1f) { UnityEngine.Object.Destroy(f.Go); _fx.RemoveAt(i); continue; }
+                if (t >= 1f) { if (f.Go.GetComponent<MeshRenderer>() is MeshRenderer fr) UnityEngine.Object.Destroy(fr.sharedMaterial); UnityEngine.Object.Destroy(f.Go); _fx.RemoveAt(i); continue; }
 
                 if (f.Light != null) { f.Light.intensity = f.StartIntensity * (1f - t) * (1f - t); continue; }
 

@@ -160,7 +160,7 @@ namespace Rentetor.MetalSlug.Weapons.UI
             return GetSize( patronSize, pivotPosition, out offset );
         }
         /// <summary>
-        /// Size is at least the style minimum, squared if asked; when centring, it grows by the
+        /// Size is at least the style minimum, squared if asked; when centring, it grows by twice the
         /// pivot's distance from the middle and becomes odd, so the pivot lands on the centre cell.
         /// </summary>
         private Vector2Int GetSize( Vector2Int size, Vector2Int pivotPosition, out Vector2Int offset )
@@ -181,8 +181,8 @@ namespace Rentetor.MetalSlug.Weapons.UI
 
                 offset = pivotPosition - sizeOver2;
 
-                size.x += Mathf.Abs( offset.x * 2 ) / 2;
-                size.y += Mathf.Abs( offset.y * 2 ) / 2;
+                size.x += Mathf.Abs( offset.x * 2 );
+                size.y += Mathf.Abs( offset.y * 2 );
 
                 viewSize = new Vector2Int( Mathf.Max( size.x, minSize.x ), Mathf.Max( size.y, minSize.y ) );
                 if( _style.SquareGrid )
