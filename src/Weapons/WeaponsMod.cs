@@ -778,7 +778,7 @@ namespace Weapons
                         
                         float raiseT = Mathf.Clamp01((now - w.GrabAnimStart) / 0.24f);
                         float reachDist = isRpg ? 0.28f : (useAutoAim ? 0.42f : 0.36f);
-                        float raiseHeight = isRpg ? (isReloadingRpg ? 0.14f : ThrowWindupSec) : (useAutoAim || _aimActive ? 0.1f : -0.02f);
+                        float raiseHeight = isRpg ? (isReloadingRpg ? 0.14f : 0.22f) : (useAutoAim || _aimActive ? 0.1f : -0.02f);
                         float lateralOffset = (isRpg ? 0.18f : (hasLeft && hasRight ? 0.13f : 0.18f));
                         
                         var gripTarget = chest.position + fwd * Mathf.Lerp(0.24f, reachDist, raiseT) + Vector3.up * Mathf.Lerp(-0.04f, raiseHeight, raiseT) + side * (sideSign * lateralOffset);
@@ -796,7 +796,7 @@ namespace Weapons
                             AlignRbRotation(secondaryHand, targetRot * Quaternion.Euler(-12f, 0f, sideSign * 34f), 10f, 16f);
                             SpringRbToPos(secondaryHand, handPos, gain: 9f, maxSpeed: 5f);
                         }
-                        if (secondaryArm != null) SpringRbToPos(secondaryArm, chest.position + fwd * (isRpg ? ThrowWindupSec : 0.44f) - Vector3.up * 0.10f - side * 0.08f, gain: 5.5f, maxSpeed: 3.5f);
+                        if (secondaryArm != null) SpringRbToPos(secondaryArm, chest.position + fwd * (isRpg ? 0.22f : 0.44f) - Vector3.up * 0.10f - side * 0.08f, gain: 5.5f, maxSpeed: 3.5f);
                     }
 
                     if (_aimActive && chest != null && useAutoAim)
@@ -899,8 +899,8 @@ namespace Weapons
             if (w.Rb != null && !w.Rb.isKinematic) { w.Rb.AddForce(-dir * 4.5f, ForceMode.Impulse); w.Rb.AddTorque(w.Go.transform.right * -6.5f, ForceMode.Impulse); }
 
             Vector3 backwardExhaustPos = w.Go.transform.TransformPoint(new Vector3(0f, 0f, -0.68f));
-            SpawnLightFx(backwardExhaustPos, new Color(1f, 0.6f, 0.2f), 8.0f, 6.0f, ThrowSwingSec);
-            SpawnFxBall(backwardExhaustPos, -dir * 4.5f, 0.08f, 0.32f, ThrowWindupSec, new Color(1f, 0.55f, 0.12f, 1f), true, false, 0f);
+            SpawnLightFx(backwardExhaustPos, new Color(1f, 0.6f, 0.2f), 8.0f, 6.0f, 0.16f);
+            SpawnFxBall(backwardExhaustPos, -dir * 4.5f, 0.08f, 0.32f, 0.22f, new Color(1f, 0.55f, 0.12f, 1f), true, false, 0f);
 
             for (int i = 0; i < 4; i++)
             {
@@ -920,7 +920,7 @@ namespace Weapons
             flame.transform.localScale = new Vector3(0.055f, 0.055f, 0.24f);
             if (flame.GetComponent<MeshRenderer>() is MeshRenderer fMat) 
             {
-                var mtr = new Material(WeaponFactory.TracerMaterial); var fc = new Color(1f, 0.68f, ThrowSwingSec, 1f);
+                var mtr = new Material(WeaponFactory.TracerMaterial); var fc = new Color(1f, 0.68f, 0.16f, 1f);
                 if (mtr.HasProperty("_BaseColor")) mtr.SetColor("_BaseColor", fc); if (mtr.HasProperty("_Color")) mtr.SetColor("_Color", fc);
                 fMat.material = mtr;
             }
@@ -980,10 +980,10 @@ namespace Weapons
 
             if (w.ReloadRocketGo != null && !w.ReloadSeated)
             {
-                if (t < ThrowSwingSec) w.ReloadRocketGo.SetActive(false);
+                if (t < 0.16f) w.ReloadRocketGo.SetActive(false);
                 else if (t < 0.58f)
                 {
-                    w.ReloadRocketGo.SetActive(true); float rt = Mathf.Clamp01((t - ThrowSwingSec) / (0.58f - ThrowSwingSec));
+                    w.ReloadRocketGo.SetActive(true); float rt = Mathf.Clamp01((t - 0.16f) / (0.58f - 0.16f));
                     var start = hand != null ? hand.position : Vector3.Lerp(chest.position, carryPos, rt);
                     w.ReloadRocketGo.transform.SetPositionAndRotation(start, Quaternion.Slerp(Quaternion.LookRotation(Vector3.up, launcherDir), w.Go.transform.rotation, rt));
                 }
@@ -1141,7 +1141,7 @@ namespace Weapons
 
             if (_activeHeldWeapon == null) { _aimHeldDown = _aimToggled = _aimActive = false; return; }
             if (KeyInput.Down(KeyInput.Bind.Aim)) { _aimHeldDown = true; _aimPressAt = Time.unscaledTime; if (_aimToggled) { _aimToggled = _aimHeldDown = false; } }
-            if (_aimHeldDown && !KeyInput.Held(KeyInput.Bind.Aim)) { _aimHeldDown = false; if (Time.unscaledTime - _aimPressAt < ThrowWindupSec) _aimToggled = true; }
+            if (_aimHeldDown && !KeyInput.Held(KeyInput.Bind.Aim)) { _aimHeldDown = false; if (Time.unscaledTime - _aimPressAt < 0.22f) _aimToggled = true; }
             _aimActive = _aimHeldDown || _aimToggled;
         }
 
@@ -1233,7 +1233,7 @@ namespace Weapons
             var origin = grenade.Go.transform.position;
             var aimDir = holder?.bodyHandeler?.Chest?.PartTransform != null ? holder.bodyHandeler.Chest.PartTransform.forward : grenade.Go.transform.forward;
 
-            float clusterRadius = Mathf.Max(AkReload, _prefBombRadius.Value * 0.88f);
+            float clusterRadius = Mathf.Max(2.2f, _prefBombRadius.Value * 0.88f);
             float clusterRadiusSqr = clusterRadius * clusterRadius;
             var points = new List<Vector3>(candidates.Count); var actorsInRange = new List<Actor>(candidates.Count);
 
@@ -1339,7 +1339,7 @@ namespace Weapons
             float koAlpha = 0f;
             if (_prefShowKoFlash.Value)
             {
-                float hold = (float.IsNaN(_prefKoFlashHold.Value) || float.IsInfinity(_prefKoFlashHold.Value)) ? 0.18f : Mathf.Max(MinHitDistance, _prefKoFlashHold.Value);
+                float hold = (float.IsNaN(_prefKoFlashHold.Value) || float.IsInfinity(_prefKoFlashHold.Value)) ? 0.18f : Mathf.Max(0.01f, _prefKoFlashHold.Value);
                 float fade = (float.IsNaN(_prefKoFlashFade.Value) || float.IsInfinity(_prefKoFlashFade.Value)) ? 0.42f : Mathf.Max(0.02f, _prefKoFlashFade.Value);
                 float age = Time.unscaledTime - _koFlashStart;
 
@@ -1398,7 +1398,7 @@ namespace Weapons
 
             float now = Time.time;
             float release = now + ThrowWindupSec + ThrowSwingSec;
-            float fuse = Mathf.Max(ShotgunFireInterval, _prefBombFuse.Value);
+            float fuse = Mathf.Max(0.8f, _prefBombFuse.Value);
 
             if (attached.Count >= 2)
             {
@@ -1442,13 +1442,13 @@ namespace Weapons
                 if (_selectedTarget != null && w == _activeHeldWeapon) { w.ThrowHasTarget = true; w.ThrowTargetPoint = _selectedAimPoint; }
 
                 Vector3 fwd = w.ThrowHasTarget ? (w.ThrowTargetPoint - chest.position) : chest.transform.forward;
-                fwd.y = 0f; fwd = fwd.sqrMagnitude > MinHitDistance ? fwd.normalized : Vector3.forward;
+                fwd.y = 0f; fwd = fwd.sqrMagnitude > 0.01f ? fwd.normalized : Vector3.forward;
                 var right = Vector3.Cross(Vector3.up, fwd).normalized;
 
                 if (!w.IsDoubleThrow || w.DoubleThrowSlot == 0)
                 {
                     var chestFwd = chest.transform.forward; chestFwd.y = 0f;
-                    if (chestFwd.sqrMagnitude > MinHitDistance) 
+                    if (chestFwd.sqrMagnitude > 0.01f) 
                         chest.AddTorque(Vector3.up * Mathf.Clamp(Vector3.SignedAngle(chestFwd.normalized, fwd, Vector3.up) * 1.8f, -45f, 45f), ForceMode.Force);
                 }
 
@@ -1472,11 +1472,11 @@ namespace Weapons
         private static void DriveThrowArm(Rigidbody handRb, Rigidbody forearmRb, Vector3 chestPos, Vector3 fwd, Vector3 right, float sideSign, float phase, float windupFrac, bool isDouble)
         {
             float raiseSpread = isDouble ? 0.38f : 0.34f;
-            float releaseSpread = isDouble ? ThrowWindupSec : 0.10f;
+            float releaseSpread = isDouble ? 0.22f : 0.10f;
 
             Vector3 offset = phase < windupFrac
                 ? Vector3.up * Mathf.Lerp(0.25f, 0.78f, phase / windupFrac) - fwd * Mathf.Lerp(0.05f, 0.50f, phase / windupFrac) + right * (sideSign * raiseSpread)
-                : Vector3.up * Mathf.Lerp(0.78f, 0.54f, (phase - windupFrac) / Mathf.Max(MinHitDistance, 1f - windupFrac)) + fwd * Mathf.Lerp(-0.50f, 0.78f, (phase - windupFrac) / Mathf.Max(MinHitDistance, 1f - windupFrac)) + right * (sideSign * Mathf.Lerp(raiseSpread, releaseSpread, (phase - windupFrac) / Mathf.Max(MinHitDistance, 1f - windupFrac)));
+                : Vector3.up * Mathf.Lerp(0.78f, 0.54f, (phase - windupFrac) / Mathf.Max(0.01f, 1f - windupFrac)) + fwd * Mathf.Lerp(-0.50f, 0.78f, (phase - windupFrac) / Mathf.Max(0.01f, 1f - windupFrac)) + right * (sideSign * Mathf.Lerp(raiseSpread, releaseSpread, (phase - windupFrac) / Mathf.Max(0.01f, 1f - windupFrac)));
 
             if (handRb != null && !handRb.isKinematic)
             {
@@ -1545,9 +1545,9 @@ namespace Weapons
             var origin = w.Rb != null ? w.Rb.position : w.Go.transform.position; Vector3 velocity; Vector3 aimDir;
             if (w.ThrowHasTarget)
             {
-                Vector3 targetPoint = w.ThrowTargetPoint - Vector3.up * ThrowWindupSec;
+                Vector3 targetPoint = w.ThrowTargetPoint - Vector3.up * 0.22f;
                 Vector3 toward = targetPoint - origin; toward.y = 0f;
-                Vector3 baseDir = toward.sqrMagnitude > MinHitDistance ? toward.normalized : Vector3.forward;
+                Vector3 baseDir = toward.sqrMagnitude > 0.01f ? toward.normalized : Vector3.forward;
                 var sideDir = Vector3.Cross(Vector3.up, baseDir).normalized;
 
                 if (w.IsDoubleThrow) targetPoint += sideDir * (w.DoubleThrowSlot == 0 ? -0.45f : 0.45f);
@@ -1557,7 +1557,7 @@ namespace Weapons
                 float flight = Mathf.Clamp(0.32f + deltaFlat.magnitude * 0.065f, 0.35f, 1.35f) + (w.IsDoubleThrow && w.DoubleThrowSlot == 1 ? 0.05f : 0f);
 
                 velocity = (deltaFlat / flight) + (Vector3.up * Mathf.Clamp((delta.y + 0.5f * gravity * flight * flight) / flight, 1.5f, 18f));
-                aimDir = deltaFlat.magnitude > MinHitDistance ? (deltaFlat / deltaFlat.magnitude) : baseDir;
+                aimDir = deltaFlat.magnitude > 0.01f ? (deltaFlat / deltaFlat.magnitude) : baseDir;
             }
             else
             {
@@ -1716,7 +1716,7 @@ namespace Weapons
                     case WeaponType.AK47: w.Ammo = AkMag; w.ReserveAmmo = AkRes; break;
                     case WeaponType.Shotgun: w.Ammo = ShotgunMag; w.ReserveAmmo = ShotgunRes; break;
                     case WeaponType.RPG: w.Ammo = RpgMag; w.ReserveAmmo = RpgRes; break;
-                    default: w.Ammo = RpgMag; w.ReserveAmmo = 0; break;
+                    default: w.Ammo = 1; w.ReserveAmmo = 0; break;
                 }
                 _weapons.Add(w);
                 LoggerInstance.Msg("Spawned " + type + " at " + pos);
@@ -1845,7 +1845,7 @@ namespace Weapons
             if (!ReadyToFire(w, AkMag, AkRes, AkReload)) return;
             var origin = w.MuzzleWorld; var dir = Spread(AimDir(w), AkSpread);
 
-            FireRay(w, origin, dir, AkRange, _akForce, out var end, null); Tracer(origin, end, AkSpread); SpawnLightFx(origin, new Color(1f, 0.7f, 0.3f), 4f, 5f, 0.05f);
+            FireRay(w, origin, dir, AkRange, _akForce, out var end, null); Tracer(origin, end, 0.02f); SpawnLightFx(origin, new Color(1f, 0.7f, 0.3f), 4f, 5f, 0.05f);
             PlayClip("ak47", origin, 1.0f);
             if (w.Rb != null && !w.Rb.isKinematic) { w.Rb.AddForce(-dir * 1.3f, ForceMode.Impulse); w.Rb.AddTorque(w.Go.transform.right * -3.5f, ForceMode.Impulse); }
             _shootBloom = Mathf.Min(1f, _shootBloom + 0.48f); w.Ammo--; w.NextFireTime = Time.time + AkFireInterval;
@@ -2054,7 +2054,7 @@ namespace Weapons
             for (int i = _fx.Count - 1; i >= 0; i--)
             {
                 var f = _fx[i]; if (f.Go == null) { _fx.RemoveAt(i); continue; }
-                float t = (now - f.Start) / Mathf.Max(MinHitDistance, f.Duration);
+                float t = (now - f.Start) / Mathf.Max(0.01f, f.Duration);
                 if (t >= 1f) { if (f.Go.GetComponent<MeshRenderer>() is MeshRenderer fr) UnityEngine.Object.Destroy(fr.sharedMaterial); UnityEngine.Object.Destroy(f.Go); _fx.RemoveAt(i); continue; }
 
                 if (f.Light != null) { f.Light.intensity = f.StartIntensity * (1f - t) * (1f - t); continue; }
@@ -2066,7 +2066,7 @@ namespace Weapons
                 }
                 if (f.Spin) f.Go.transform.rotation *= Quaternion.Euler(360f * dt, 540f * dt, 270f * dt);
 
-                float scale = f.ShrinkOut ? (Mathf.Max(MinHitDistance, (t < 0.25f ? Mathf.Lerp(f.StartScale, f.MaxScale, t / 0.25f) : f.MaxScale) * (t > 0.45f ? 1f - (t - 0.45f) / 0.55f : 1f)))
+                float scale = f.ShrinkOut ? (Mathf.Max(0.01f, (t < 0.25f ? Mathf.Lerp(f.StartScale, f.MaxScale, t / 0.25f) : f.MaxScale) * (t > 0.45f ? 1f - (t - 0.45f) / 0.55f : 1f)))
                                           : Mathf.Lerp(f.StartScale, f.MaxScale, 1f - (1f - t) * (1f - t));
 
                 if (f.Go.name == "Weapons_Shockwave") f.Go.transform.localScale = new Vector3(scale, Mathf.Max(0.15f, scale * 0.25f), scale);
