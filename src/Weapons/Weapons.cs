@@ -48,7 +48,7 @@ namespace Weapons
         public int     ReserveAmmo;
         public Vector3 MuzzleLocal;
         public Transform? Holder;
-        public Il2CppFemur.Actor? HolderActor;
+        public Actor? HolderActor;
         /// <summary>
         /// Refresh sets these only when that hand's joint is connected to this weapon's Rb, or, in
         /// the scene-joint pass, when the joint's object name names the hand; otherwise they stay
@@ -72,10 +72,10 @@ namespace Weapons
         public bool    ReloadUseLeft;
         public bool    ReloadSeated;
         public float   ReloadStart;
-        public Il2CppFemur.Actor? ReloadActor;
+        public Actor? ReloadActor;
         // Collider manipulation: the actor whose body colliders are ignored
         // against the weapon, plus those colliders.
-        public Il2CppFemur.Actor? IgnoredHolderBodyActor;
+        public Actor? IgnoredHolderBodyActor;
         public System.Collections.Generic.List<Collider>? IgnoredHolderBodyCols;
         public Collider? TempBlockedHandCol;
 
@@ -91,8 +91,8 @@ namespace Weapons
         public float   ThrowReleaseAt;
         public float   IgnoreThrowerUntil;
         public float   ThrowLockUntil;
-        public Il2CppFemur.Actor? ThrowActor;
-        public Il2CppFemur.Actor? LastThrowActor;  // retained after release
+        public Actor? ThrowActor;
+        public Actor? LastThrowActor;  // retained after release
         public Vector3 ThrowTargetPoint;
         public System.Collections.Generic.List<Collider>? IgnoredThrowerColliders;
         // Partner weapon whose colliders are ignored against this one.
@@ -114,11 +114,11 @@ namespace Weapons
         public Vector3     Vel;
         public float       BornAt;
         public float       NextSmokeAt;
-        public Il2CppFemur.Actor? Shooter;
+        public Actor? Shooter;
         // Source launcher GO.
         public GameObject? LauncherGo;
         // Homing target.
-        public Il2CppFemur.Actor? HomingTarget;
+        public Actor? HomingTarget;
     }
 
     // -------------------------------------------------------------------------

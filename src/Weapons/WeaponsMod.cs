@@ -136,11 +136,11 @@ namespace Weapons
                 if (!_punchGrabPatched)
                 {
                     var chType = Il2CppTypeFinder.FindAny("ControlHandeler_Human", null);
-                    var target2 = chType?.GetMethod("PunchGrabCheck", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    var target = chType?.GetMethod("PunchGrabCheck", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     var prefix = typeof(WeaponsMod).GetMethod("OnPunchGrabCheckPrefix", BindingFlags.Static | BindingFlags.NonPublic);
-                    if (target2 != null && prefix != null)
+                    if (target != null && prefix != null)
                     {
-                        if (InvokeHarmonyPatch(harmony, hmType, target2, prefix, null))
+                        if (InvokeHarmonyPatch(harmony, hmType, target, prefix, null))
                         {
                             _punchGrabPatched = true;
                             LoggerInstance.Msg("[ActionLock] Patched ControlHandeler_Human.PunchGrabCheck.");
@@ -197,17 +197,17 @@ namespace Weapons
 
         private static void OnCinemachineLateUpdatePostfix()
         {
-            var weapons = Instance;
-            if (weapons == null) return;
-            weapons._lastCinemachineFrame = Time.frameCount;
-            weapons.ApplyAimCameraPostCinemachine(fromCinemachine: true);
-            weapons.RefreshOverlays();
+            var mod = Instance;
+            if (mod == null) return;
+            mod._lastCinemachineFrame = Time.frameCount;
+            mod.ApplyAimCameraPostCinemachine(fromCinemachine: true);
+            mod.RefreshOverlays();
         }
 
         private static bool OnPunchGrabCheckPrefix(ControlHandeler_Human __instance)
         {
-            var weapons = Instance;
-            if (weapons != null && __instance != null && weapons.IsActionInputLocked(__instance))
+            var mod = Instance;
+            if (mod != null && __instance != null && mod.IsActionInputLocked(__instance))
             {
                 __instance.leftArmOverride = __instance.rightArmOverride = true;
                 __instance.leftPunch = __instance.rightPunch = false;
@@ -911,18 +911,18 @@ namespace Weapons
             var rocket = new GameObject("Weapons_RpgRocket");
             rocket.transform.SetPositionAndRotation(origin + dir * 0.14f, Quaternion.LookRotation(dir, Vector3.up));
             rocket.transform.localScale = Vector3.one * WeaponFactory.Scale;
-            var cleanMf = rocket.AddComponent<MeshFilter>(); cleanMf.sharedMesh = WeaponFactory.RpgRocketMesh;
+            rocket.AddComponent<MeshFilter>().sharedMesh = WeaponFactory.RpgRocketMesh;
             WeaponFactory.ConfigureRenderer(rocket.AddComponent<MeshRenderer>(), w.Go.layer);
 
             var flame = GameObject.CreatePrimitive(PrimitiveType.Sphere); flame.name = "Weapons_RocketFlame";
             var flameCol = flame.GetComponent<Collider>(); if (flameCol != null) { flameCol.enabled = false; UnityEngine.Object.Destroy(flameCol); }
             flame.transform.SetParent(rocket.transform, false); flame.transform.localPosition = new Vector3(0f, 0f, -0.3f);
             flame.transform.localScale = new Vector3(0.055f, 0.055f, 0.24f);
-            if (flame.GetComponent<MeshRenderer>() is MeshRenderer fMat) 
+            if (flame.GetComponent<MeshRenderer>() is MeshRenderer fr) 
             {
                 var mtr = new Material(WeaponFactory.TracerMaterial); var fc = new Color(1f, 0.68f, 0.16f, 1f);
                 if (mtr.HasProperty("_BaseColor")) mtr.SetColor("_BaseColor", fc); if (mtr.HasProperty("_Color")) mtr.SetColor("_Color", fc);
-                fMat.material = mtr;
+                fr.material = mtr;
             }
             var light = rocket.AddComponent<Light>(); light.type = LightType.Point; light.color = new Color(1f, 0.6f, 0.2f); light.intensity = 5f; light.range = 6f;
 
@@ -965,7 +965,7 @@ namespace Weapons
             CleanupReloadProp(w);
 
             var prop = new GameObject("Weapons_ReloadRocket"); prop.transform.localScale = Vector3.one * WeaponFactory.Scale;
-            var mf = prop.AddComponent<MeshFilter>(); mf.sharedMesh = WeaponFactory.RpgRocketMesh;
+            prop.AddComponent<MeshFilter>().sharedMesh = WeaponFactory.RpgRocketMesh;
             WeaponFactory.ConfigureRenderer(prop.AddComponent<MeshRenderer>(), w.Go.layer);
             prop.SetActive(false); w.ReloadRocketGo = prop;
         }
@@ -1502,8 +1502,8 @@ namespace Weapons
                     w.IgnoredThrowerColliders ??= new List<Collider>();
                     try
                     {
-                        var thrownCols = actor.GetComponentsInChildren(Il2CppType.Of<Collider>());
-                        if (thrownCols != null) foreach (var c in thrownCols) { var col = c?.TryCast<Collider>(); if (col != null && col != w.Col) { Physics.IgnoreCollision(w.Col, col, true); w.IgnoredThrowerColliders.Add(col); } }
+                        var throwerCols = actor.GetComponentsInChildren(Il2CppType.Of<Collider>());
+                        if (throwerCols != null) foreach (var c in throwerCols) { var col = c?.TryCast<Collider>(); if (col != null && col != w.Col) { Physics.IgnoreCollision(w.Col, col, true); w.IgnoredThrowerColliders.Add(col); } }
                     }
                     catch { }
                     w.IgnoreThrowerUntil = Time.time + 0.45f; w.ThrowLockUntil = Time.time + 0.25f;
@@ -1695,9 +1695,9 @@ namespace Weapons
             float offset = Mathf.Max(0.8f, WeaponFactory.CollisionBounds(type).extents.z * WeaponFactory.Scale + 0.4f);
             var candidates = new[] { fwd * offset, right * offset, -right * offset, -fwd * offset, Vector3.zero };
 
-            foreach (var offset2 in candidates)
+            foreach (var candidate in candidates)
             {
-                if (!TryGround(type, around + offset2, rot, out var sp)) continue;
+                if (!TryGround(type, around + candidate, rot, out var sp)) continue;
                 if (cam != null) { var vp = cam.WorldToViewportPoint(sp); if (vp.z <= cam.nearClipPlane || vp.x < 0f || vp.x > 1f || vp.y < 0f || vp.y > 1f) continue; }
                 pos = sp; return true;
             }
@@ -1991,7 +1991,7 @@ namespace Weapons
 
             var ring = new GameObject("Weapons_Shockwave"); ring.transform.SetPositionAndRotation(pos + Vector3.up * 0.15f, Quaternion.identity);
             ring.transform.localScale = Vector3.one * 0.25f;
-            var rf = ring.AddComponent<MeshFilter>(); rf.sharedMesh = WeaponFactory.ShockwaveRingMesh;
+            ring.AddComponent<MeshFilter>().sharedMesh = WeaponFactory.ShockwaveRingMesh;
             var rr = ring.AddComponent<MeshRenderer>(); 
             var rm = new Material(WeaponFactory.TracerMaterial); var rc = new Color(1f, 0.85f, 0.58f, 1f);
             if (rm.HasProperty("_BaseColor")) rm.SetColor("_BaseColor", rc); if (rm.HasProperty("_Color")) rm.SetColor("_Color", rc);
