@@ -50,9 +50,9 @@ namespace Weapons
         /// The same three modifiers go into both the legacy fields and the InteractableObjectData,
         /// and PrepareData's success check compares against them.
         /// </summary>
-        private const global::Il2Cpp.InteractableObject.Priority WeaponPriority = global::Il2Cpp.InteractableObject.Priority.DefaultModifiers;
-        private const global::Il2Cpp.InteractableObject.Grab WeaponGrab = global::Il2Cpp.InteractableObject.Grab.MaskDefault_Priority;
-        private const global::Il2Cpp.InteractableObject.Damage WeaponDamage = global::Il2Cpp.InteractableObject.Damage.DefaultModifiers;
+        private const InteractableObject.Priority WeaponPriority = InteractableObject.Priority.DefaultModifiers;
+        private const InteractableObject.Grab WeaponGrab = InteractableObject.Grab.MaskDefault_Priority;
+        private const InteractableObject.Damage WeaponDamage = InteractableObject.Damage.DefaultModifiers;
 
         /// <summary>
         /// Written by Setup before FindTemplate runs, so template scoring favours props near the

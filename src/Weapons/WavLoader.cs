@@ -53,7 +53,7 @@ namespace Weapons
                 return dict;
             }
 
-            var files = Directory.GetFiles(folder, "*.wav", System.IO.SearchOption.TopDirectoryOnly);
+            var files = Directory.GetFiles(folder, "*.wav", SearchOption.TopDirectoryOnly);
             for (int i = 0; i < files.Length; i++)
             {
                 // Keys are lowercased so that "AK47.wav" replaces the "ak47" built-in. When two

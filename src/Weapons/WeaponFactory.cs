@@ -152,11 +152,10 @@ namespace Weapons
             // Each axis gets the mesh size plus padding, but never less than the minimum. A part
             // 0.05 wide gets max(0.05 + 0.11, 0.18) = 0.18, and one 0.20 wide gets 0.31. The
             // centre stays at the mesh bounds centre.
-            var b = new Bounds(vb.center,
+            return new Bounds(vb.center,
                 new Vector3(Mathf.Max(vb.size.x + 0.11f, 0.18f),
                     Mathf.Max(vb.size.y + 0.08f, 0.28f),
                     Mathf.Max(vb.size.z + 0.08f, 0.25f)));
-            return b;
         }
         /// <summary>
         /// Any type other than AK47, Shotgun and RPG gets the bomb box, matching the mesh fallback
@@ -406,12 +405,12 @@ namespace Weapons
         {
             // Ten slots of 64 pixels give the 640 width; each slot is a band of its colour across
             // the full height.
-            const int w = 640, h = 64;
+            const int w = MeshBuilder.TexW, h = MeshBuilder.TexH;
             var tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
             var px = new Color32[w * h];
             // A fixed seed gives the same noise on every rebuild.
             var rng = new System.Random(1337);
-            var c = new Color[10] {
+            var c = new Color[MeshBuilder.BandCount] {
                 new Color(0.240f, 0.250f, 0.280f), // 0 metal
                 new Color(0.460f, 0.250f, 0.110f), // 1 wood
                 new Color(0.070f, 0.070f, 0.080f), // 2 dark
@@ -426,8 +425,8 @@ namespace Weapons
             for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)
             {
-                // x / 64 picks the slot; for example x = 130 gives slot 2 (dark).
-                int slot = x / 64;
+                // x / BandPx picks the slot; for example x = 130 gives slot 2 (dark).
+                int slot = x / MeshBuilder.BandPx;
                 var baseColor = c[slot];
                 // subtle per-texel noise
                 float n = 1f + (float)(rng.NextDouble() - 0.5) * 0.14f;
@@ -435,10 +434,10 @@ namespace Weapons
                 if (slot == 0 || slot == 5)
                     n *= 1f + 0.06f * Mathf.Sin(y * 1.7f);
                 // Metal and steel get streaks that vary only with y, up to 6%. Slots 1, 6 and 9
-                // get grain that repeats per slot through x % 64 and drifts with y, up to 11%.
+                // get grain that repeats per slot through x % BandPx and drifts with y, up to 11%.
                 // With the base noise of up to 7%, n can reach about 1.07 × 1.11 ≈ 1.19.
                 if (slot == 1 || slot == 6 || slot == 9)
-                    n *= 1f + 0.11f * Mathf.Sin((x % 64) * 0.9f + y * 0.15f);
+                    n *= 1f + 0.11f * Mathf.Sin((x % MeshBuilder.BandPx) * 0.9f + y * 0.15f);
                 // Clamping before the byte cast keeps bright values at 255 instead of letting them
                 // wrap; alpha is always fully opaque.
                 px[y * w + x] = new Color32((byte)Mathf.Clamp(baseColor.r * n * 255f, 0f, 255f),
@@ -506,8 +505,7 @@ namespace Weapons
                 int bestScore = int.MinValue;
                 // The Il2Cpp type object serves the non-generic lookup, and each result is cast
                 // back to MeshRenderer.
-                var il2 = Il2CppInterop.Runtime.Il2CppType.Of<MeshRenderer>();
-                var renderers = Object.FindObjectsOfType(il2);
+                var renderers = Object.FindObjectsOfType(Il2CppInterop.Runtime.Il2CppType.Of<MeshRenderer>());
                 foreach (var o in renderers)
                 {
                     var r = o == null ? null : o.TryCast<MeshRenderer>();
@@ -516,7 +514,7 @@ namespace Weapons
                     // shadow-only casters.
                     if (r == null || !r.enabled || !r.gameObject.activeInHierarchy || !r.isVisible ||
                         r.name.StartsWith("Weapon") ||
-                        r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly)
+                        r.shadowCastingMode == ShadowCastingMode.ShadowsOnly)
                         continue;
                     foreach (var m in r.sharedMaterials)
                     {
@@ -710,7 +708,7 @@ namespace Weapons
             renderer.gameObject.layer = fallback;
             renderer.sharedMaterial = _material;
             renderer.enabled = true;
-            renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
+            renderer.shadowCastingMode = ShadowCastingMode.On;
             renderer.receiveShadows = true;
             // Occlusion culling for dynamic objects is off and forced-off rendering is cleared, so
             // neither setting hides the weapon.
