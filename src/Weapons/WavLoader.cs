@@ -173,7 +173,7 @@ namespace Weapons
                 // The phase is accumulated rather than computed as sin(2πft) because the frequency
                 // changes over time. Accumulating keeps the waveform continuous as the pitch
                 // slides. At 10 ms, cf is about 135 + 1550·e^-1.65 ≈ 433 Hz.
-                phase += 6.2831855f * cf / SynthSampleRate;
+                phase += 2f * Mathf.PI * cf / SynthSampleRate;
                 float crack = (float)Math.Sin(phase) * (float)Math.Exp(-t * 42.0) * 0.75f;
 
                 // Powder burst: noise low-passed for a "burr" body.
@@ -227,7 +227,7 @@ namespace Weapons
                 float bf = 42f + 240f * (float)Math.Exp(-t * 48.0);
                 // This uses the same phase accumulation as the rifle crack, so the 282-to-42 Hz
                 // slide stays continuous.
-                phase += 6.2831855f * bf / SynthSampleRate;
+                phase += 2f * Mathf.PI * bf / SynthSampleRate;
                 float boom = (float)Math.Sin(phase) * (float)Math.Exp(-t * 14.0) * 0.95f;
 
                 // Powder charge: low, heavily filtered noise.
@@ -348,7 +348,7 @@ namespace Weapons
                 float attack = Math.Min(1f, t / 0.0015f);
                 // Boom: sine sweeping down from 159 Hz to 24 Hz.
                 float bf = 24f + 135f * (float)Math.Exp(-t * 18.0);
-                boomPhase += 6.2831855f * bf / SynthSampleRate;
+                boomPhase += 2f * Mathf.PI * bf / SynthSampleRate;
                 float boomE = (float)Math.Sin(boomPhase) * (float)Math.Exp(-t * 4.5) * 0.95f;
                 float w = (float)(rng.NextDouble() * 2.0 - 1.0);
                 // The small coefficient of 0.07 keeps only the low frequencies of the noise for

@@ -1940,8 +1940,7 @@ namespace Weapons
 
         private void Explode(WeaponInstance w)
         {
-            var pos = w.Go.transform.position;
-            ExplodeAt(pos, _prefBombRadius.Value, _prefBombForce.Value, w.Rb, isRpg: false);
+            ExplodeAt(w.Go.transform.position, _prefBombRadius.Value, _prefBombForce.Value, w.Rb, isRpg: false);
             InteractableSetup.Release(w); _weapons.Remove(w); UnityEngine.Object.Destroy(w.Go);
         }
 
@@ -2000,7 +1999,7 @@ namespace Weapons
 
             for (int i = 0; i < 7; i++)
             {
-                float ang = 6.2831855f * i / 7f + (float)_rng.NextDouble() * 0.5f;
+                float ang = 2f * Mathf.PI * i / 7f + (float)_rng.NextDouble() * 0.5f;
                 var dir = new Vector3(Mathf.Cos(ang) * 0.75f, 0.85f + (float)_rng.NextDouble() * 0.6f, Mathf.Sin(ang) * 0.75f).normalized;
                 SpawnFxBall(pos + dir * 0.35f, dir * (2.8f * powerScale), 0.28f, (0.95f + (float)_rng.NextDouble() * 0.55f) * powerScale, 1.25f + (float)_rng.NextDouble() * 0.55f, new Color(0.16f, 0.16f, 0.17f, 1f), false, true, -0.7f);
             }
